@@ -29,6 +29,7 @@ namespace YoutubeDownloaderApp.Licensing
     internal sealed class LicenseApiClient
     {
         private const string VerifyUrl = "https://galvelin.com/swapi/verify";
+        private readonly string _verifyUrl = Environment.GetEnvironmentVariable("LICENSE_VERIFY_URL") ?? VerifyUrl;
         private readonly HttpClient _http;
 
         public LicenseApiClient()
@@ -64,7 +65,7 @@ namespace YoutubeDownloaderApp.Licensing
                     {
                         // The HTTP status code is not checked; any body that arrives is parsed, so
                         // a non-JSON error page becomes a plain rejection, not a network error.
-                        var response = await _http.PostAsync(VerifyUrl, content).ConfigureAwait(false);
+                        var response = await _http.PostAsync(_verifyUrl, content).ConfigureAwait(false);
                         string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                         return ParseResponse(body);
                     }
