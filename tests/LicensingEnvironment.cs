@@ -19,6 +19,9 @@ namespace App.Tests
         internal static readonly string ProgramCode = (string)typeof(LicenseManager)
             .GetField("ProgramCode", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
 
+        internal static string LicenseFile => (string)typeof(LicenseStorage)
+            .GetMethod("GetFilePath", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { ProgramCode });
+
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly Process _server;
         private readonly int _serverPort = FreePort();
