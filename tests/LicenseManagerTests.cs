@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 using YoutubeDownloaderApp.Licensing;
 
@@ -111,6 +113,24 @@ namespace App.Tests
 
                 Assert.False(result.Allowed);
                 Assert.Equal("장시간 온라인 인증이 확인되지 않았습니다. 인터넷 연결 후 재인증해주세요.", result.Reason);
+            }
+        }
+
+        [Fact]
+        public void RecheckEverySixHoursRaisesBlockedAndKeepsRunning()
+        {
+            using (var manager = new LicenseManager())
+            {
+                LicenseCheckResult blocked = null;
+                manager.LicenseBlocked += (s, e) => blocked = e;
+                manager.StartPeriodicRecheck();
+                var timer = (Timer)typeof(LicenseManager).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+
+                typeof(Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
+
+                Assert.Equal(TimeSpan.FromHours(6).TotalMilliseconds, timer.Interval);
+                Assert.Equal("등록된 인증키가 없습니다. 인증키를 입력해주세요.", blocked?.Reason);
+                Assert.True(timer.Enabled);
             }
         }
 

@@ -180,10 +180,11 @@ namespace YoutubeDownloaderApp.Licensing
                 var result = await CheckOnStartupAsync();
                 if (!result.Allowed)
                 {
-                    // The timer is stopped before raising the event, so it does not keep firing
-                    // while the dialog is open and does not restart afterward.
+                    // The timer is stopped while the event is raised, so it does not keep firing
+                    // while the dialog is open, and restarts once the handler returns.
                     _timer.Stop();
                     LicenseBlocked?.Invoke(this, result);
+                    _timer.Start();
                 }
             };
 
