@@ -58,7 +58,7 @@ namespace YoutubeDownloaderApp
         /// </summary>
         private static bool EnsureLicensedOrExit(LicenseManager licenseManager, string reason)
         {
-            using (var frm = new Licensing.LicenseActivationForm(licenseManager, reason))
+            using (var frm = new LicenseActivationForm(licenseManager, reason))
             {
                 return frm.ShowDialog() == DialogResult.OK;
             }
